@@ -1,0 +1,13 @@
+using QuadCrypt.Desktop.Security;
+
+namespace QuadCrypt.Desktop.Vault;
+
+/// <summary>
+/// Lifecycle states a vault can be in.
+/// </summary>
+public enum VaultState
+{
+    New,
+    Locked,
+    Unlocked
+}
