@@ -254,6 +254,16 @@ public static partial class InstallationService
         void Resolve(IntPtr hwnd, uint fFlags);
         void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
     }
+
+    /// <summary>
+    /// The shell's link object; COM creates it from this CLSID, and it is used only through the
+    /// interfaces it is cast to.
+    /// </summary>
+    [ComImport]
+    [Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLink
+    {
+    }
 }
 
 public sealed class UninstallResult
