@@ -26,9 +26,8 @@ public partial class MainWindow : Window
         strengthTexts = [StrengthText1, StrengthText2, StrengthText3, StrengthText4];
         UnlockedFolderText.Text = "Unlocked files: " + vault.UnlockedDirectory.FullName;
         InstallationText.Text = InstallationService.IsInstalled ? "Installed in " + InstallationService.InstallDirectory.FullName : "Portable copy";
-        UninstallButton.IsEnabled = InstallationService.IsInstalled;
         ShowPasswordStrengths();
-        ShowVaultState();
+        ShowState();
     }
 
     private string[] Passwords => passwordBoxes.Select(box => box.Password).ToArray();
@@ -37,7 +36,7 @@ public partial class MainWindow : Window
 
     private Progress<string> StatusProgress => new(line => StatusText.Text = line);
 
-    private void ShowVaultState()
+    private void ShowState()
     {
         var state = vault.State;
         VaultStateText.Text = "Vault: " + state;
@@ -46,6 +45,8 @@ public partial class MainWindow : Window
         UnlockButton.IsEnabled = !busy && state == VaultState.Locked;
         CheckHealthButton.IsEnabled = !busy;
         RunDiagnosticsButton.IsEnabled = !busy;
+        UninstallButton.IsEnabled = !busy && InstallationService.IsInstalled;
+        InstallUpdateButton.IsEnabled = !busy;
     }
 
     private void ShowPasswordStrengths()
@@ -72,7 +73,7 @@ public partial class MainWindow : Window
     private async Task RunAsync(Func<Task> action)
     {
         busy = true;
-        ShowVaultState();
+        ShowState();
         try
         {
             await action();
@@ -84,7 +85,7 @@ public partial class MainWindow : Window
         finally
         {
             busy = false;
-            ShowVaultState();
+            ShowState();
         }
     }
 
@@ -121,8 +122,9 @@ public partial class MainWindow : Window
     {
         StatusText.Text = "Running diagnostics…";
         var report = await new DiagnosticsService().RunAsync();
-        StatusText.Text = report.Passed ? "Diagnostics passed." : "Diagnostics failed.";
-        LogBox.Text = string.Join(Environment.NewLine, report.Lines.Append(StatusText.Text));
+        var verdict = report.Passed ? "Diagnostics passed." : "Diagnostics failed.";
+        StatusText.Text = verdict;
+        LogBox.Text = string.Join(Environment.NewLine, report.Lines.Append(verdict));
     });
 
     private async void UninstallButton_Click(object sender, RoutedEventArgs e) => await RunAsync(() =>
