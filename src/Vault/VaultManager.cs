@@ -56,9 +56,10 @@ public sealed class VaultManager(string rootDirectory)
     public VaultHealthReport CheckHealth()
     {
         var lines = new List<string> { $"State: {State}." };
-        if (!File.Exists(VaultFile.FullName)) return new VaultHealthReport { Lines = lines };
-
+        // Refresh drops FileInfo's cached state, so Exists and Length reflect the disk now.
         VaultFile.Refresh();
+        if (!VaultFile.Exists) return new VaultHealthReport { Lines = lines };
+
         var inspection = crypto.InspectVault(VaultFile);
         var layersValid = inspection.LayerCount == ExpectedLayerCount;
         lines.Add($"Vault file: {VaultFile.Length:N0} bytes.");
