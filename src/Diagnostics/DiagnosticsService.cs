@@ -47,7 +47,9 @@ public sealed class DiagnosticsService
             lines.Add("Validated encrypted container structure.");
 
             await service.DecryptToDirectoryAsync(new FileInfo(vault), new DirectoryInfo(restored), Passwords, options, null);
-            if (File.ReadAllText(Path.Combine(restored, "notes.txt")) != "QuadCrypt diagnostics")
+            if (File.ReadAllText(Path.Combine(restored, "notes.txt")) != "QuadCrypt diagnostics"
+                || !File.ReadAllBytes(Path.Combine(restored, "nested", "data.bin")).SequenceEqual(File.ReadAllBytes(Path.Combine(source, "nested", "data.bin")))
+                || !Directory.Exists(Path.Combine(restored, "empty")))
             {
                 throw new InvalidOperationException("Diagnostic restore did not match source data.");
             }
