@@ -1,5 +1,3 @@
-using QuadCrypt.Desktop.Security;
-
 namespace QuadCrypt.Desktop.Vault;
 
 /// <summary>
