@@ -184,7 +184,7 @@ public static partial class InstallationService
 
     private static void ScheduleInstallDirectoryRemovalAfterExit(DirectoryInfo installDirectory)
     {
-        var escapedDirectory = installDirectory.FullName.Replace("'", "''", StringComparison.Ordinal);
+        var escapedDirectory = EscapePowerShellSingleQuoted(installDirectory.FullName);
         // SilentlyContinue makes removal best-effort: errors from a locked or missing folder are
         // not reported.
         var command = $"$ErrorActionPreference='SilentlyContinue'; Wait-Process -Id {Environment.ProcessId}; Remove-Item -LiteralPath '{escapedDirectory}' -Recurse -Force";
